@@ -132,13 +132,13 @@ intptr_t SendMessage(intptr_t hWnd, unsigned int Msg, int wParam, intptr_t lPara
     return resultado;
 }
 
-int ShowWindow(intptr_t hWnd, int nCmdShow)
-{
-    (void)nCmdShow;
-    return access(arquivo(hWnd), F_OK) == 0;
-}
-
 int SetForegroundWindow(intptr_t hWnd)
 {
     return access(arquivo(hWnd), F_OK) == 0;
+}
+
+int ShowWindow(intptr_t hWnd, int nCmdShow)
+{
+    (void)nCmdShow;
+    return SetForegroundWindow(hWnd);
 }
