@@ -51,7 +51,7 @@ namespace Empires.Balanca
         static void Main(string[] args)
         {
             int httpPort = 3004;
-            if (args.Length > 0) int.TryParse(args[0], out httpPort);
+            if (args.Length > 0 && int.TryParse(args[0], out int porta)) httpPort = porta;
 
             // Thread de leitura Win32 em background constante
             Thread readerThread = new Thread(ReaderLoop);
@@ -125,7 +125,7 @@ namespace Empires.Balanca
             return false;
         }
 
-        private static void AbrirOuFocarEmulador()
+        private static bool AbrirOuFocarEmulador()
         {
             try
             {
@@ -133,15 +133,18 @@ namespace Empires.Balanca
                 if (hWnd != IntPtr.Zero) {
                     ShowWindow(hWnd, SW_RESTORE);
                     SetForegroundWindow(hWnd);
+                    return true;
                 } else {
                     string exePath = ObterCaminhoEmulador();
                     if (File.Exists(exePath)) {
                         ProcessStartInfo psi = new ProcessStartInfo("explorer.exe", "\"" + exePath + "\"") { UseShellExecute = true };
-                        Process.Start(psi);
+                        Process.Start(psi)?.Dispose();
+                        return true;
                     }
                 }
             }
             catch { }
+            return false;
         }
 
         private static void FecharEmulador()
@@ -154,7 +157,7 @@ namespace Empires.Balanca
                 }
                 Process[] procs = Process.GetProcessesByName("EmuladorBalanca");
                 foreach (var p in procs) {
-                    try { p.Kill(); } catch { }
+                    try { p.Kill(); } catch { } finally { p.Dispose(); }
                 }
             }
             catch { }
@@ -199,7 +202,7 @@ namespace Empires.Balanca
                             long ts = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
                             currentJson = string.Format(CultureInfo.InvariantCulture,
                                 "{{\"online\":true,\"peso\":{0:F3},\"texto\":\"{1}\",\"porta\":\"{2}\",\"status\":\"ok\",\"estavel\":true,\"ts\":{3}}}",
-                                ultimoPeso, weight, string.IsNullOrEmpty(port) ? "COM3" : port, ts);
+                                ultimoPeso, EscapeJson(weight), EscapeJson(string.IsNullOrEmpty(port) ? "COM3" : port), ts);
                         }
                     }
                 }
@@ -239,8 +242,8 @@ namespace Empires.Balanca
 
                             // Rotas /abrir, /fechar, /peso
                             if (path == "/abrir" || path == "/iniciar" || path == "/focar") {
-                                AbrirOuFocarEmulador();
-                                ResponderJson(ctx, "{\"ok\":true,\"mensagem\":\"Emulador aberto com sucesso\"}");
+                                bool aberto = AbrirOuFocarEmulador();
+                                ResponderJson(ctx, aberto ? "{\"ok\":true,\"mensagem\":\"Emulador aberto com sucesso\"}" : "{\"ok\":false,\"mensagem\":\"Não foi possível abrir o emulador\"}");
                                 return;
                             }
                             else if (path == "/fechar" || path == "/parar" || path == "/encerrar") {
@@ -260,7 +263,10 @@ namespace Empires.Balanca
                                 if (string.IsNullOrEmpty(valStr)) valStr = "0.000";
 
                                 double parsed = 0.0;
-                                double.TryParse(valStr.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed);
+                                if (!double.TryParse(valStr.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed)) {
+                                    ResponderJson(ctx, "{\"ok\":false,\"mensagem\":\"Peso inválido\"}");
+                                    return;
+                                }
                                 ultimoPeso = parsed;
 
                                 AplicarPesoNoDelphi(parsed);
@@ -268,9 +274,9 @@ namespace Empires.Balanca
                                 long ts = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
                                 currentJson = string.Format(CultureInfo.InvariantCulture,
                                     "{{\"online\":true,\"peso\":{0:F3},\"texto\":\"{1}\",\"porta\":\"COM3\",\"status\":\"ok\",\"estavel\":true,\"ts\":{2}}}",
-                                    ultimoPeso, ultimoPeso.ToString("0.000", CultureInfo.InvariantCulture).Replace(".", ","), ts);
+                                    parsed, parsed.ToString("0.000", CultureInfo.InvariantCulture).Replace(".", ","), ts);
 
-                                ResponderJson(ctx, string.Format(CultureInfo.InvariantCulture, "{{\"ok\":true,\"peso\":{0:F3},\"texto\":\"{1}\"}}", ultimoPeso, ultimoPeso.ToString("0.000", CultureInfo.InvariantCulture).Replace(".", ",")));
+                                ResponderJson(ctx, string.Format(CultureInfo.InvariantCulture, "{{\"ok\":true,\"peso\":{0:F3},\"texto\":\"{1}\"}}", parsed, parsed.ToString("0.000", CultureInfo.InvariantCulture).Replace(".", ",")));
                                 return;
                             }
                             else {
